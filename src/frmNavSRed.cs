@@ -77,6 +77,9 @@ namespace sRedCdo {
             maquina = (Environment.MachineName + "_" + Environment.UserName).Replace(' ', '_');
             ficheroError = Program.rutaLogs + maquina + "_errss.log";
             CargaDatos(ficheroDatos, url);
+            if (IsDisposed) {
+                return;
+            }
             eo = new EoWbAutomation();
             ProcesaDatos();
         }
@@ -443,7 +446,7 @@ namespace sRedCdo {
             }
             catch (UserException e) {
                 Utils.WarnBox(e.Message + Environment.NewLine + "La Aplicación se cerrará." + Environment.NewLine + "Si el problema persiste contacte con el Soporte Técnico");
-                btnSalir.PerformClick();
+                btnSalir_Click(btnSalir, EventArgs.Empty);
             }
             catch (Exception e) {
                 Terminate(99);
@@ -651,7 +654,7 @@ namespace sRedCdo {
                     if (grabaMovil) {
                         GrabarError(error);
                         Utils.WarnBox(error);
-                        btnSalir.PerformClick();  //Termina moviles
+                        btnSalir_Click(btnSalir, EventArgs.Empty);  //Termina moviles
                     }
                     else if (comprobando) {
                         if (error.Contains("3132")) {
@@ -877,7 +880,7 @@ namespace sRedCdo {
             if (grabaMovil) {
                 File.WriteAllText(Program.ruta + @"\" + maquina + "_errss.log", "OK");
                 Utils.muestraMensaje("Móvil grabado correctamente." + Environment.NewLine + "Vuelva a pulsar Enviar", "Splash", 4);
-                btnSalir.PerformClick();  //Termina moviles
+                btnSalir_Click(btnSalir, EventArgs.Empty);  //Termina moviles
             }
             else {
                 lblBarraMenu.Text = "Proceso finalizado. Ya puede completar el resto de datos";

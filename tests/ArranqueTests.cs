@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace sRedCdo.Tests {
+    [Collection("Sistema")]
+    public class ArranqueTests {
+        private readonly Sistema sistema;
+
+        public ArranqueTests(Sistema sistema) {
+            this.sistema = sistema;
+        }
+
+        private const string Pagina = "<html><head><meta charset='utf-8'></head><body><div id='DIL'></div><form id='jacadaform' action='/recibido'>"
+            + "<select name='cbo_Lista'><option value='1'>Alta</option><option value='2'>Baja</option></select>"
+            + "<input name='txt_NOMBRE'><input type='checkbox' name='chk_ACEPTO' value='S'>"
+            + "<input type='submit' name='btn_Enviar' value='Enviar'></form></body></html>";
+
+        [Fact]
+        public void RellenaYEnviaElFormularioDeLaPagina() {
+            var libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            var servidor = new HttpListener();
+            servidor.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
+            servidor.Start();
+            var recibido = new TaskCompletionSource<NameValueCollection>();
+            Task.Run(() => {
+                while (servidor.IsListening) {
+                    HttpListenerContext c = servidor.GetContext();
+                    if (c.Request.Url.AbsolutePath == "/recibido") {
+                        recibido.TrySetResult(c.Request.QueryString);
+                    }
+                    byte[] cuerpo = Encoding.UTF8.GetBytes(Pagina.Replace("<form", c.Request.Url.AbsolutePath == "/recibido" ? "<p" : "<form"));
+                    c.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
+                    c.Response.Close();
+                }
+            });
+            try {
+                using (Programa p = sistema.Arranca("[CONF]\nopcion=ATR01\n[DATOS1]\nelm_=txt_NOMBRE\ncbo_Lista=Baja\n"
+                    + "txt_NOMBRE=O'Brien \"Ñ\"\nchk_ACEPTO=S\nbtn_Enviar=\n", "http://127.0.0.1:" + puerto + "/Jacada")) {
+                    Assert.True(recibido.Task.Wait(40000), "el formulario no llegó");
+                    NameValueCollection q = recibido.Task.Result;
+                    Assert.Equal(new[] { "2", "O'Brien \"Ñ\"", "S", "Enviar" }, new[] { q["cbo_Lista"], q["txt_NOMBRE"], q["chk_ACEPTO"], q["btn_Enviar"] });
+                    // One section with ATR01 is mobile mode: "OK" in the error log, and the program ends.
+                    Assert.True(p.Termina(), p.Salida.ToString());
+                    Assert.Equal("OK", Programa.Fichero(Programa.Maquina + "_errss.log"));
+                }
+            }
+            finally {
+                servidor.Close();
+            }
+        }
+
+        [Theory]
+        [InlineData("[DATOS1]\nelm_=x\n", "Terminate 4")]
+        [InlineData("CONF\nopcion=ATR01\n", "Terminate 3")]
+        [InlineData("[CONF]\nopcion=\n[DATOS1]\nelm_=x\n", "Terminate 0")]
+        public void DatosMalFormadosAvisanYElProgramaTermina(string datos, string terminacion) {
+            using (Programa p = sistema.Arranca(datos, Sistema.Atr01)) {
+                Programa.Espera(() => Programa.Cierra("Aviso"), "el aviso");
+                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.Contains(terminacion, Programa.Fichero("info.log"));
+                Assert.Equal(IntPtr.Zero, NativeMethods.FindWindow("Conexion Sistema Red"));
+            }
+        }
+
+        [Fact]
+        public void SinCertificadoValidoLoDiceYTermina() {
+            string casa = Programa.NuevaCasa(false);
+            using (var p = new Programa(casa, "", Programa.Datos(Sistema.Movil("Alta", Sistema.NuevoNif())), Sistema.Atr01)) {
+                Programa.Espera(() => Programa.Cierra("Error"), "el error");
+                Assert.True(p.Termina(), p.Salida.ToString());
+            }
+            Directory.Delete(casa, true);
+        }
+
+        [Fact]
+        public void ElCertificadoRecordadoNoSeVuelveAPedir() {
+            string casa = Programa.NuevaCasa(true);
+            string nif = Sistema.NuevoNif();
+            // Tab to "Recordar el certificado seleccionado", check it, and accept.
+            using (var p = new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Alta", nif, DateTime.Today)), Sistema.Atr01).Acepta("Tab Tab Tab space Return")) {
+                Programa.Espera(() => Programa.Fichero(Programa.Maquina + "_alta.cic") == "OK", "el alta");
+                Programa.Cierra("Conexion Sistema Red");
+                Assert.True(p.Termina(), p.Salida.ToString());
+            }
+            Programa.Limpia();
+            using (var p = new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Baja", nif, DateTime.Today)), Sistema.Atr01)) {
+                Programa.Espera(() => Programa.Fichero(Programa.Maquina + "_alta.cic") == "OK", "la baja sin pedir el certificado");
+            }
+            Directory.Delete(casa, true);
+        }
+    }
+}

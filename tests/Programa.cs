@@ -1,0 +1,121 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace sRedCdo.Tests {
+    /// <summary>
+    /// The real program, started as README says (mono sRedCdo.exe under this X display) with a HOME
+    /// of its own, where its certificate store and settings live.
+    /// </summary>
+    public sealed class Programa : IDisposable {
+        public static readonly string Carpeta = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+            "../../../../src/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name, "net48"));
+        public static readonly string Maquina = Program.maquina;
+        public readonly StringBuilder Salida = new StringBuilder();
+        private readonly Process proceso;
+
+        public Programa(string casa, string reglas, params string[] args) {
+            var psi = new ProcessStartInfo("mono", "sRedCdo.exe " + string.Join(" ", args.Select(a => "\"" + a + "\""))) {
+                WorkingDirectory = Carpeta, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            psi.EnvironmentVariables["HOME"] = casa;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["EO_HOST_RESOLVER_RULES"] = reglas;
+            proceso = Process.Start(psi);
+            proceso.OutputDataReceived += (s, e) => { lock (Salida) Salida.AppendLine(e.Data); };
+            proceso.ErrorDataReceived += (s, e) => { lock (Salida) Salida.AppendLine(e.Data); };
+            proceso.BeginOutputReadLine();
+            proceso.BeginErrorReadLine();
+        }
+
+        public static void Limpia() {
+            foreach (string f in Directory.GetFiles(Carpeta, "*.log").Concat(Directory.GetFiles(Carpeta, "*.cic"))) {
+                File.Delete(f);
+            }
+        }
+
+        public static string Fichero(string nombre) {
+            string ruta = Path.Combine(Carpeta, nombre);
+            return File.Exists(ruta) ? File.ReadAllText(ruta) : "";
+        }
+
+        public static string Datos(string texto) {
+            string ruta = Path.GetTempFileName();
+            File.WriteAllText(ruta, texto.Replace("\n", Environment.NewLine));
+            return ruta;
+        }
+
+        public bool Termina(int segundos = 30) {
+            return proceso.WaitForExit(segundos * 1000);
+        }
+
+        /// <summary>
+        /// Accepts the certificate dialog with the keys given (Return takes the first certificate).
+        /// </summary>
+        public Programa Acepta(string teclas = "Return") {
+            Xdotool("search --sync --name \"^Seleccionar un certificado$\" windowfocus --sync key --delay 100 " + teclas);
+            return this;
+        }
+
+        public static void Espera(Func<bool> condicion, string que, int segundos = 40) {
+            for (int i = 0; i < segundos * 10 && !condicion(); i++) {
+                Thread.Sleep(100);
+            }
+            Assert.True(condicion(), "Esperando " + que);
+        }
+
+        /// <summary>
+        /// Posts WM_CLOSE to each window with that caption, as a person closing it.
+        /// </summary>
+        public static bool Cierra(string titulo) {
+            IntPtr ventana = NativeMethods.FindWindow(titulo);
+            return ventana != IntPtr.Zero && NativeMethods.PostMessage(ventana, 0x10, IntPtr.Zero, IntPtr.Zero);
+        }
+
+        public static string Xdotool(string args, int segundos = 40) {
+            return Ejecuta("xdotool", args, segundos);
+        }
+
+        public static string Ejecuta(string programa, string args, int segundos = 40, string casa = null) {
+            var psi = new ProcessStartInfo(programa, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            if (casa != null) {
+                psi.EnvironmentVariables["HOME"] = casa;
+            }
+            using (Process p = Process.Start(psi)) {
+                var salida = p.StandardOutput.ReadToEndAsync();
+                p.StandardError.ReadToEndAsync();
+                if (!p.WaitForExit(segundos * 1000)) {
+                    p.Kill();
+                    Assert.Fail(programa + " " + args + " no terminó");
+                }
+                return salida.Result;
+            }
+        }
+
+        /// <summary>
+        /// A new HOME, with a valid certificate named "PRUEBA" in its personal store when asked.
+        /// </summary>
+        public static string NuevaCasa(bool conCertificado) {
+            string casa = Path.Combine(Path.GetTempPath(), "casa-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(casa);
+            if (conCertificado) {
+                string cer = Path.Combine(casa, "prueba.cer");
+                Ejecuta("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=PRUEBA -keyout " + casa + "/k.pem -outform DER -out " + cer);
+                Ejecuta("certmgr", "-add -c My " + cer, casa: casa);
+            }
+            return casa;
+        }
+
+        public void Dispose() {
+            if (!proceso.HasExited) {
+                Ejecuta("pkill", "-KILL -P " + proceso.Id);
+                proceso.Kill();
+                proceso.WaitForExit();
+            }
+        }
+    }
+}
