@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
@@ -7,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
+using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.AcroForms;
 using PdfSharp.Pdf.IO;
@@ -139,6 +141,9 @@ namespace sRedCdo {
         /// e.g. x.fdf gives x_fdf.pdf, so the report saved as x.pdf stays. Returns that PDF's path.
         /// </summary>
         public static string ProcesarFDF(string fdf) {
+            if (GlobalFontSettings.FallbackFontResolver == null) {
+                GlobalFontSettings.FallbackFontResolver = new Fuentes();
+            }
             FDFData datos = FDFParser.Parse(fdf);
             string pdf = Path.ChangeExtension(fdf, null) + "_fdf.pdf";
             using (PdfDocument doc = PdfReader.Open(new MemoryStream(datos.PDF), PdfDocumentOpenMode.Modify)) {
@@ -155,6 +160,23 @@ namespace sRedCdo {
                 doc.Save(pdf);
             }
             return pdf;
+        }
+
+        /// <summary>
+        /// The fields' appearance needs fonts, which PDFsharp finds by itself only on Windows: the
+        /// system's font for each family, as fontconfig matches it.
+        /// </summary>
+        private class Fuentes : IFontResolver {
+            public FontResolverInfo ResolveTypeface(string familia, bool negrita, bool cursiva) {
+                return new FontResolverInfo(familia + (negrita ? ":bold" : "") + (cursiva ? ":italic" : ""));
+            }
+
+            public byte[] GetFont(string cara) {
+                var psi = new ProcessStartInfo("fc-match", "-f %{file} \"" + cara + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+                using (Process fc = Process.Start(psi)) {
+                    return File.ReadAllBytes(fc.StandardOutput.ReadToEnd());
+                }
+            }
         }
     }
 }

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -81,20 +83,52 @@ namespace sRedCdo.Tests {
             Directory.Delete(casa, true);
         }
 
-        [Fact]
-        public void ElCertificadoRecordadoNoSeVuelveAPedir() {
+        private static readonly string Cic = Programa.Maquina + "_alta.cic";
+
+        /// <summary>
+        /// A HOME whose certificate was chosen with "Recordar el certificado seleccionado".
+        /// </summary>
+        private string CasaConCertificadoRecordado(string nif) {
             string casa = Programa.NuevaCasa(true);
-            string nif = Sistema.NuevoNif();
-            // Tab to "Recordar el certificado seleccionado", check it, and accept.
-            using (var p = new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Alta", nif, DateTime.Today)), Sistema.Atr01).Acepta("Tab Tab Tab space Return")) {
-                Programa.Espera(() => Programa.Fichero(Programa.Maquina + "_alta.cic") == "OK", "el alta");
-                Programa.Cierra("Conexion Sistema Red");
+            Programa.Limpia();
+            using (new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Alta", nif, DateTime.Today)), Sistema.Atr01)
+                .Acepta("Tab Tab Tab space Return")) {
+                Programa.Espera(() => Programa.Fichero(Cic) == "OK", "el alta");
+            }
+            Assert.Equal("PRUEBA", Recordado(casa));
+            Programa.Limpia();
+            return casa;
+        }
+
+        private static string Recordado(string casa) {
+            string config = Directory.GetFiles(Path.Combine(casa, ".local/share"), "user.config", SearchOption.AllDirectories).Single();
+            return Regex.Match(File.ReadAllText(config), "<value>(.*)</value>").Groups[1].Value;
+        }
+
+        [Fact]
+        public void ElCertificadoRecordadoNoSeVuelveAPedirHastaResetearlo() {
+            string nif = Sistema.NuevoNif(), casa = CasaConCertificadoRecordado(nif);
+            using (var p = new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Baja", nif, DateTime.Today)), Sistema.Atr01)) {
+                Programa.Espera(() => Programa.Fichero(Cic) == "OK", "la baja sin pedir el certificado");
+                Programa.Xdotool("search --sync --name \"^Conexion Sistema Red$\" windowraise windowfocus --sync mousemove --window %1 60 15 click 1");
+                Programa.Xdotool("search --sync --name \"^Confirmacion Limpiar Certificado$\" windowfocus --sync key Return");
+                Programa.Espera(() => Programa.Cierra("Información"), "el certificado reseteado");
                 Assert.True(p.Termina(), p.Salida.ToString());
             }
-            Programa.Limpia();
-            using (var p = new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Baja", nif, DateTime.Today)), Sistema.Atr01)) {
-                Programa.Espera(() => Programa.Fichero(Programa.Maquina + "_alta.cic") == "OK", "la baja sin pedir el certificado");
+            Assert.Equal("", Recordado(casa));
+            Directory.Delete(casa, true);
+        }
+
+        [Fact]
+        public void UsuarioNoAutorizadoOlvidaElCertificadoYTermina() {
+            string casa = CasaConCertificadoRecordado(Sistema.NuevoNif());
+            using (var portal = new Portal(true))
+            using (var p = new Programa(casa, portal.Reglas, Programa.Datos(Sistema.Movil("Alta", Sistema.NuevoNif())), Sistema.Atr01)) {
+                Programa.Espera(() => Programa.Cierra("Error"), "el error");
+                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.Contains("Terminate 96", Programa.Fichero("info.log"));
             }
+            Assert.Equal("", Recordado(casa));
             Directory.Delete(casa, true);
         }
     }

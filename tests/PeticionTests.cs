@@ -1,0 +1,33 @@
+using System;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace sRedCdo.Tests {
+    [Collection("Sistema")]
+    public class PeticionTests {
+        private readonly Sistema sistema;
+
+        public PeticionTests(Sistema sistema) {
+            this.sistema = sistema;
+        }
+
+        [Fact]
+        public void SalirManteniendoYUnSegundoArranqueLlevaSuPeticionALaVentana() {
+            string primero = Sistema.NuevoNif(), segundo = Sistema.NuevoNif(), cic = Programa.Maquina + "_alta.cic";
+            using (Programa p = sistema.Arranca(Sistema.Alta("Alta", primero, DateTime.Today), Sistema.Atr01)) {
+                Programa.Espera(() => Programa.Fichero(cic) == "OK", "la primera alta");
+                // "Salir manteniendo", at the right of the window's top bar.
+                string ancho = Regex.Match(Programa.Xdotool("search --name \"^Conexion Sistema Red$\" getwindowgeometry --shell"), "WIDTH=(\\d+)").Groups[1].Value;
+                Programa.Xdotool("search --name \"^Conexion Sistema Red$\" windowraise windowfocus --sync mousemove --window %1 "
+                    + (int.Parse(ancho) - 178) + " 15 click 1");
+                Programa.Espera(() => sistema.Portal.Log.Contains("GET /M/menuAFI-REMESAS.html"), "el menú");
+                Programa.Limpia();
+                using (var q = new Programa(sistema.Casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Alta", segundo, DateTime.Today)), Sistema.Atr01)) {
+                    // No certificate dialog: the second start hands its request over and ends.
+                    Assert.True(q.Termina(20), q.Salida.ToString());
+                }
+                Programa.Espera(() => Programa.Fichero(cic) == "OK" && sistema.Portal.Log.Contains("nif=" + segundo), "la segunda alta en la misma ventana");
+            }
+        }
+    }
+}
