@@ -131,5 +131,17 @@ namespace sRedCdo.Tests {
             Assert.Equal("", Recordado(casa));
             Directory.Delete(casa, true);
         }
+
+        [Fact]
+        public void UnCertificadoQueYaNoEstaEnElAlmacenEsUnErrorGrave() {
+            string casa = CasaConCertificadoRecordado(Sistema.NuevoNif());
+            Directory.Delete(Path.Combine(casa, ".config/.mono/certs"), true);
+            using (var p = new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Movil("Alta", Sistema.NuevoNif())), Sistema.Atr01)) {
+                Programa.Espera(() => Programa.Cierra("Error"), "el error");
+                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.Contains("Error al Cargar el Certificado Digital", Programa.Fichero(Programa.Maquina + "_errss.log"));
+            }
+            Directory.Delete(casa, true);
+        }
     }
 }

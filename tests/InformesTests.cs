@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
@@ -16,22 +15,29 @@ namespace sRedCdo.Tests {
             this.sistema = sistema;
         }
 
+        /// <summary>
+        /// The first report is saved as the path given. Opening it with its program fails under
+        /// Debian's mono (its shell execute never runs xdg-open): the program's fatal error.
+        /// </summary>
         [Fact]
-        public void LosInformesSeGuardanConSusNombresYElFdfRellenaSuPdf() {
-            string nif = Sistema.NuevoNif(), x = Path.Combine(Path.GetTempPath(), nif);
-            using (sistema.Arranca(Sistema.Alta("Alta", nif, DateTime.Today), Sistema.Atr01, x + ".pdf")) {
-                string[] ficheros = { x + ".pdf", x + "_IDC.pdf", x + "_2.pdf", x + ".fdf", x + "_fdf.pdf" };
-                Programa.Espera(() => ficheros.All(File.Exists), "los informes");
-                Thread.Sleep(1000);
-                Assert.Contains("(Resolucion - Alta)", File.ReadAllText(ficheros[0]));
-                Assert.Contains("(Informe de Datos para la Cotizacion - Alta)", File.ReadAllText(ficheros[1]));
-                Assert.Contains("(Justificante - Alta)", File.ReadAllText(ficheros[2]));
-                using (PdfDocument pdf = PdfReader.Open(ficheros[4], PdfDocumentOpenMode.Import)) {
-                    var campos = pdf.AcroForm.Elements.GetArray("/Fields").Elements.Items
-                        .Select(r => (PdfDictionary)((PdfReference)r).Value).ToDictionary(d => d.Elements.GetString("/T"), d => d.Elements.GetString("/V"));
-                    Assert.Equal(new[] { nif, "011128123456742", "Alta", DateTime.Today.ToString("dd/MM/yyyy") },
-                        new[] { "NIF", "CCC", "ACCION", "FECHA" }.Select(n => campos[n]));
-                }
+        public void ElPrimerInformeSeGuardaComoLaRutaDada() {
+            string pdf = Path.Combine(Path.GetTempPath(), Sistema.NuevoNif() + ".pdf");
+            using (Programa p = sistema.Arranca(Sistema.Alta("Alta", Path.GetFileNameWithoutExtension(pdf), DateTime.Today), Sistema.Atr01, pdf)) {
+                Programa.Espera(() => Programa.Cierra("Error"), "el error al abrirlo");
+                Assert.Contains("(Resolucion - Alta)", File.ReadAllText(pdf));
+                Assert.True(p.Termina(), p.Salida.ToString());
+            }
+        }
+
+        [Fact]
+        public void ElFdfRellenaElFormularioPdfQueNombra() {
+            string fdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fdf");
+            File.WriteAllText(fdf, "%FDF-1.2\n1 0 obj\n<< /FDF << /F (http://127.0.0.1:" + (sistema.Portal.Puerto + 1)
+                + "/formularios/IDC.pdf) /Fields [ << /V (12345678Z) /T (NIF) >> << /V (Baja) /T (ACCION) >> ] >> >>\nendobj\n");
+            using (PdfDocument pdf = PdfReader.Open(Utils.ProcesarFDF(fdf), PdfDocumentOpenMode.Import)) {
+                var campos = pdf.AcroForm.Elements.GetArray("/Fields").Elements.Items
+                    .Select(r => (PdfDictionary)((PdfReference)r).Value).ToDictionary(d => d.Elements.GetString("/T"), d => d.Elements.GetString("/V"));
+                Assert.Equal(new[] { "12345678Z", "Baja", "" }, new[] { "NIF", "ACCION", "FECHA" }.Select(n => campos[n]));
             }
         }
 

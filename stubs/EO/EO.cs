@@ -413,7 +413,15 @@ namespace EO.WebBrowser
                     }
                     catch (Exception e)
                     {
-                        EO.Base.Runtime.RaiseException(e);
+                        try
+                        {
+                            EO.Base.Runtime.RaiseException(e);
+                        }
+                        catch (Exception lanzada)
+                        {
+                            // mono drops what a BeginInvoke callback throws: hand it on as Windows does.
+                            Application.OnThreadException(lanzada);
+                        }
                     }
                 }));
             }
