@@ -45,14 +45,12 @@ namespace sRedCdo {
             if (string.IsNullOrEmpty(nombreCdo)) {
                 using (frmSelCert frm = new frmSelCert()) {
                     // Without a valid certificate the dialog would close itself as it loads.
-                    if (frm.CertificadoSeleccionado != "VACIO") {
-                        frm.ShowDialog();
-                    }
-                    nombreCdo = frm.CertificadoSeleccionado;
-                    if (nombreCdo == "VACIO") {
+                    if (frm.CertificadoSeleccionado == "VACIO") {
                         Utils.ErrorBox("No hay ningún certificado digital válido instalado");
                         return;
                     }
+                    frm.ShowDialog();
+                    nombreCdo = frm.CertificadoSeleccionado;
                     if (string.IsNullOrEmpty(nombreCdo)) {
                         return;
                     }

@@ -30,6 +30,16 @@ namespace sRedCdo.Tests {
         }
 
         [Fact]
+        public void SinRutaPdfCadaInformeSeMuestraEnSuVentana() {
+            Func<int> ventanas = () => Programa.Xdotool("search --onlyvisible --maxdepth 1 --name \"^$\"")
+                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+            int antes = ventanas();
+            using (sistema.Arranca(Sistema.Alta("Alta", Sistema.NuevoNif(), DateTime.Today), Sistema.Atr01)) {
+                Programa.Espera(() => ventanas() >= antes + 4, "las ventanas de los cuatro informes");
+            }
+        }
+
+        [Fact]
         public void ElFdfRellenaElFormularioPdfQueNombra() {
             string fdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fdf");
             File.WriteAllText(fdf, "%FDF-1.2\n1 0 obj\n<< /FDF << /F (http://127.0.0.1:" + (sistema.Portal.Puerto + 1)

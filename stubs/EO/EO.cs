@@ -223,8 +223,7 @@ namespace EO.WebBrowser
             if (ui == null)
             {
                 ui = new Control();
-                ui.CreateControl();
-                IntPtr handle = ui.Handle;
+                _ = ui.Handle;
             }
             Task.Run(async () =>
             {
