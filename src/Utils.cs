@@ -149,14 +149,9 @@ namespace sRedCdo {
             using (PdfDocument doc = PdfReader.Open(new MemoryStream(datos.PDF), PdfDocumentOpenMode.Modify)) {
                 PdfAcroForm form = doc.AcroForm;
                 foreach (KeyValuePair<string, string> campo in datos.Fields) {
-                    PdfAcroField field = form?.Fields[campo.Key];
-                    if (field != null) {
-                        field.Elements.SetString(PdfAcroField.Keys.V, campo.Value);
-                    }
+                    form.Fields[campo.Key]?.Elements.SetString(PdfAcroField.Keys.V, campo.Value);
                 }
-                if (form != null) {
-                    form.Elements.SetBoolean(PdfAcroForm.Keys.NeedAppearances, true);
-                }
+                form.Elements.SetBoolean(PdfAcroForm.Keys.NeedAppearances, true);
                 doc.Save(pdf);
             }
             return pdf;
