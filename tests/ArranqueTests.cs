@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -25,10 +24,7 @@ namespace sRedCdo.Tests {
 
         [Fact]
         public void RellenaYEnviaElFormularioDeLaPagina() {
-            var libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
+            int puerto = Programa.PuertoLibre();
             var servidor = new HttpListener();
             servidor.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
             servidor.Start();
@@ -83,8 +79,6 @@ namespace sRedCdo.Tests {
             Directory.Delete(casa, true);
         }
 
-        private static readonly string Cic = Programa.Maquina + "_alta.cic";
-
         /// <summary>
         /// A HOME whose certificate was chosen with "Recordar el certificado seleccionado".
         /// </summary>
@@ -93,7 +87,7 @@ namespace sRedCdo.Tests {
             Programa.Limpia();
             using (new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Alta", nif, DateTime.Today)), Sistema.Atr01)
                 .Acepta("Tab Tab Tab space Return")) {
-                Programa.Espera(() => Programa.Fichero(Cic) == "OK", "el alta");
+                Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK", "el alta");
             }
             Assert.Equal("PRUEBA", Recordado(casa));
             Programa.Limpia();
@@ -109,7 +103,7 @@ namespace sRedCdo.Tests {
         public void ElCertificadoRecordadoNoSeVuelveAPedirHastaResetearlo() {
             string nif = Sistema.NuevoNif(), casa = CasaConCertificadoRecordado(nif);
             using (var p = new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Baja", nif, DateTime.Today)), Sistema.Atr01)) {
-                Programa.Espera(() => Programa.Fichero(Cic) == "OK", "la baja sin pedir el certificado");
+                Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK", "la baja sin pedir el certificado");
                 Programa.Xdotool("search --sync --name \"^Conexion Sistema Red$\" windowraise windowfocus --sync mousemove --window %1 60 15 click 1");
                 Programa.Xdotool("search --sync --name \"^Confirmacion Limpiar Certificado$\" windowfocus --sync key Return");
                 Programa.Espera(() => Programa.Cierra("Información"), "el certificado reseteado");

@@ -13,9 +13,9 @@ namespace sRedCdo.Tests {
 
         [Fact]
         public void SalirManteniendoYUnSegundoArranqueLlevaSuPeticionALaVentana() {
-            string primero = Sistema.NuevoNif(), segundo = Sistema.NuevoNif(), cic = Programa.Maquina + "_alta.cic";
+            string primero = Sistema.NuevoNif(), segundo = Sistema.NuevoNif();
             using (Programa p = sistema.Arranca(Sistema.Alta("Alta", primero, DateTime.Today), Sistema.Atr01)) {
-                Programa.Espera(() => Programa.Fichero(cic) == "OK", "la primera alta");
+                Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK", "la primera alta");
                 // "Salir manteniendo", at the right of the window's top bar.
                 string ancho = Regex.Match(Programa.Xdotool("search --name \"^Conexion Sistema Red$\" getwindowgeometry --shell"), "WIDTH=(\\d+)").Groups[1].Value;
                 Programa.Xdotool("search --name \"^Conexion Sistema Red$\" windowraise windowfocus --sync mousemove --window %1 "
@@ -26,7 +26,7 @@ namespace sRedCdo.Tests {
                     // No certificate dialog: the second start hands its request over and ends.
                     Assert.True(q.Termina(20), q.Salida.ToString());
                 }
-                Programa.Espera(() => Programa.Fichero(cic) == "OK" && sistema.Portal.Log.Contains("nif=" + segundo), "la segunda alta en la misma ventana");
+                Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK" && sistema.Portal.Log.Contains("nif=" + segundo), "la segunda alta en la misma ventana");
             }
         }
     }

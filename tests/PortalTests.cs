@@ -11,7 +11,6 @@ namespace sRedCdo.Tests {
     [Collection("Sistema")]
     public class PortalTests {
         private readonly Sistema sistema;
-        private static readonly string Cic = Programa.Maquina + "_alta.cic";
 
         public PortalTests(Sistema sistema) {
             this.sistema = sistema;
@@ -19,7 +18,7 @@ namespace sRedCdo.Tests {
 
         private void Registra(string op, string nif, DateTime fecha) {
             using (sistema.Arranca(Sistema.Alta(op, nif, fecha), Sistema.Atr01)) {
-                Programa.Espera(() => Programa.Fichero(Cic) == "OK", op + " de " + nif);
+                Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK", op + " de " + nif);
             }
         }
 
@@ -36,7 +35,7 @@ namespace sRedCdo.Tests {
         public void AltaAceptadaGuardaLaRespuesta() {
             string nif = Sistema.NuevoNif(), pdf = Path.Combine(Path.GetTempPath(), nif + ".pdf");
             using (sistema.Arranca(Sistema.Alta("Alta", nif, DateTime.Today), Sistema.Atr01, pdf, "modulo")) {
-                Programa.Espera(() => Programa.Fichero(Cic) == "OK", "el CIC");
+                Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK", "el CIC");
                 Assert.Equal("accion=Alta|dnitraba=" + nif + "|ccc=011128123456742|usolibre_empresa=EMP01|fecha_alta="
                     + DateTime.Today.ToString("d/M/yy") + "|respuesta=ACEPTADO", Respuesta(pdf));
             }
@@ -46,7 +45,7 @@ namespace sRedCdo.Tests {
         public void AltaRechazadaGuardaElErrorDelPortalYAvisa() {
             string pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
             using (sistema.Arranca(Sistema.Alta("Alta", "12345678A", DateTime.Today), Sistema.Atr01, pdf, "modulo")) {
-                Programa.Espera(() => Programa.Fichero(Cic) == "ERROR", "el CIC");
+                Programa.Espera(() => Programa.Fichero(Programa.Cic) == "ERROR", "el CIC");
                 Programa.Espera(() => Programa.Cierra("Aviso"), "el aviso");
                 Assert.EndsWith("|respuesta=RECHAZADO|errores=*1021 NUMERO DE DOCUMENTO DEL TRABAJADOR ERRONEO", Respuesta(pdf));
             }
@@ -87,7 +86,7 @@ namespace sRedCdo.Tests {
             using (Programa p = sistema.Arranca(Sistema.Movil("Alta", "00000000A"), Sistema.Atr01)) {
                 Programa.Espera(() => Programa.Cierra("Aviso"), "el aviso");
                 Assert.True(p.Termina(), p.Salida.ToString());
-                Assert.Equal("ERROR", Programa.Fichero(Cic));
+                Assert.Equal("ERROR", Programa.Fichero(Programa.Cic));
             }
         }
 
@@ -106,7 +105,7 @@ namespace sRedCdo.Tests {
         public void ProsaGuardaElResultado(string naf, string telefono, string resultado) {
             using (sistema.Arranca("[CONF]\nopcion=CONTACTO\n[DATOS1]\nelm_=NAF\ntxt_NAF=" + naf + "\ntxt_TELEFONO=" + telefono
                 + "\nbtn_Enviar=\n", "https://w2.seg-social.es/Prosa/contacto")) {
-                Programa.Espera(() => Programa.Fichero(Cic) == resultado, "el CIC");
+                Programa.Espera(() => Programa.Fichero(Programa.Cic) == resultado, "el CIC");
             }
         }
 

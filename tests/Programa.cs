@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -15,6 +17,7 @@ namespace sRedCdo.Tests {
         public static readonly string Carpeta = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
             "../../../../src/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name, "net48"));
         public static readonly string Maquina = Program.maquina;
+        public static readonly string Cic = Maquina + "_alta.cic";
         public readonly StringBuilder Salida = new StringBuilder();
         private readonly Process proceso;
 
@@ -30,6 +33,14 @@ namespace sRedCdo.Tests {
             proceso.ErrorDataReceived += (s, e) => { lock (Salida) Salida.AppendLine(e.Data); };
             proceso.BeginOutputReadLine();
             proceso.BeginErrorReadLine();
+        }
+
+        public static int PuertoLibre() {
+            var libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            return puerto;
         }
 
         public static void Limpia() {

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -19,10 +17,7 @@ namespace sRedCdo.Tests {
         private readonly Process proceso;
 
         public Portal(bool exigeCertificado = false) {
-            var libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            Puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
+            Puerto = Programa.PuertoLibre();
             string script = Path.GetFullPath(Path.Combine(Programa.Carpeta, "../../../../stubs/portal/portal.py"));
             proceso = Process.Start(new ProcessStartInfo("python3", script + " " + Puerto + (exigeCertificado ? " --exige-certificado" : "")) {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
