@@ -104,8 +104,8 @@ namespace sRedCdo.Tests {
             string nif = Sistema.NuevoNif(), casa = CasaConCertificadoRecordado(nif);
             using (var p = new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Baja", nif, DateTime.Today)), Sistema.Atr01)) {
                 Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK", "la baja sin pedir el certificado");
-                Programa.Xdotool("search --sync --name \"^Conexion Sistema Red$\" windowraise windowfocus --sync mousemove --window %1 60 15 click 1");
-                Programa.Xdotool("search --sync --name \"^Confirmacion Limpiar Certificado$\" windowfocus --sync key Return");
+                Programa.Pulsa("Conexion Sistema Red", 60, 15);
+                Programa.Teclea("Confirmacion Limpiar Certificado", "Return");
                 Programa.Espera(() => Programa.Cierra("Información"), "el certificado reseteado");
                 Assert.True(p.Termina(), p.Salida.ToString());
             }

@@ -1,5 +1,4 @@
 using System;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace sRedCdo.Tests {
@@ -17,9 +16,7 @@ namespace sRedCdo.Tests {
             using (Programa p = sistema.Arranca(Sistema.Alta("Alta", primero, DateTime.Today), Sistema.Atr01)) {
                 Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK", "la primera alta");
                 // "Salir manteniendo", at the right of the window's top bar.
-                string ancho = Regex.Match(Programa.Xdotool("search --name \"^Conexion Sistema Red$\" getwindowgeometry --shell"), "WIDTH=(\\d+)").Groups[1].Value;
-                Programa.Xdotool("search --name \"^Conexion Sistema Red$\" windowraise windowfocus --sync mousemove --window %1 "
-                    + (int.Parse(ancho) - 178) + " 15 click 1");
+                Programa.Pulsa("Conexion Sistema Red", -178, 15);
                 Programa.Espera(() => sistema.Portal.Log.Contains("GET /M/menuAFI-REMESAS.html"), "el menú");
                 Programa.Limpia();
                 using (var q = new Programa(sistema.Casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Alta", segundo, DateTime.Today)), Sistema.Atr01)) {

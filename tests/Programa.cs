@@ -1,10 +1,12 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -68,8 +70,33 @@ namespace sRedCdo.Tests {
         /// Accepts the certificate dialog with the keys given (Return takes the first certificate).
         /// </summary>
         public Programa Acepta(string teclas = "Return") {
-            Xdotool("search --sync --name \"^Seleccionar un certificado$\" windowfocus --sync key --delay 100 " + teclas);
+            Teclea("Seleccionar un certificado", teclas);
             return this;
+        }
+
+        /// <summary>
+        /// Raises and focuses the window with that caption; its place on the screen.
+        /// </summary>
+        public static Rectangle Enfoca(string titulo) {
+            string g = Xdotool("search --sync --name \"^" + titulo + "$\" windowraise windowfocus --sync getwindowgeometry --shell");
+            Func<string, int> valor = n => int.Parse(Regex.Match(g, n + "=(\\d+)").Groups[1].Value);
+            return new Rectangle(valor("X"), valor("Y"), valor("WIDTH"), valor("HEIGHT"));
+        }
+
+        /// <summary>
+        /// Types the keys into the window with that caption, once it has the focus.
+        /// </summary>
+        public static void Teclea(string titulo, string teclas) {
+            Enfoca(titulo);
+            Xdotool("key --delay 100 " + teclas);
+        }
+
+        /// <summary>
+        /// Clicks the window with that caption at that point of it; a negative x counts from its right.
+        /// </summary>
+        public static void Pulsa(string titulo, int x, int y) {
+            Rectangle r = Enfoca(titulo);
+            Xdotool("mousemove --sync " + (r.X + (x < 0 ? r.Width + x : x)) + " " + (r.Y + y) + " click 1");
         }
 
         public static void Espera(Func<bool> condicion, string que, int segundos = 40) {
