@@ -418,6 +418,7 @@ namespace sRedCdo
                             el = eles[i];
 						    if (el.type === tipo && el.value === valor) {
 							    found = true;
+							    break;
 						    }
 					    }
 				    }

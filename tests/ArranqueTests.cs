@@ -2,10 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace sRedCdo.Tests {
@@ -17,42 +14,28 @@ namespace sRedCdo.Tests {
             this.sistema = sistema;
         }
 
-        private const string Pagina = "<html><head><meta charset='utf-8'></head><body><div id='DIL'></div><form id='jacadaform' action='/recibido'>"
-            + "<select name='cbo_Lista'><option value='1'>Alta</option><option value='2'>Baja</option></select>"
-            + "<input name='txt_NOMBRE'><input type='checkbox' name='chk_ACEPTO' value='S'>"
-            + "<input type='submit' name='btn_Enviar' value='Enviar'></form></body></html>";
+        /// <summary>
+        /// Every prefix but tbl_ names its field without the prefix outside Jacada. Only Calcular
+        /// (itv_) adds to veces; Borrar, the form's last input, must not be clicked.
+        /// </summary>
+        private const string Pagina = "<html><head><meta charset='utf-8'></head><body><form id='f' action='/recibido'>"
+            + "<select name='Lista'><option value='1'>Alta</option><option value='2'>Baja</option></select>"
+            + "<input name='NOMBRE'><input type='checkbox' name='ACEPTO' value='S'><input type='hidden' name='veces' value='0'>"
+            + "<input type='button' value='Calcular' onclick='this.form.veces.value++'><input type='submit' name='Enviar' value='Enviar'>"
+            + "<input type='button' value='Borrar' onclick=\"this.form.veces.value='borrado'\"></form></body></html>";
 
         [Fact]
         public void RellenaYEnviaElFormularioDeLaPagina() {
-            int puerto = Programa.PuertoLibre();
-            var servidor = new HttpListener();
-            servidor.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
-            servidor.Start();
-            var recibido = new TaskCompletionSource<NameValueCollection>();
-            Task.Run(() => {
-                while (servidor.IsListening) {
-                    HttpListenerContext c = servidor.GetContext();
-                    if (c.Request.Url.AbsolutePath == "/recibido") {
-                        recibido.TrySetResult(c.Request.QueryString);
-                    }
-                    byte[] cuerpo = Encoding.UTF8.GetBytes(Pagina.Replace("<form", c.Request.Url.AbsolutePath == "/recibido" ? "<p" : "<form"));
-                    c.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
-                    c.Response.Close();
-                }
-            });
-            try {
-                using (Programa p = sistema.Arranca("[CONF]\nopcion=ATR01\n[DATOS1]\nelm_=txt_NOMBRE\ncbo_Lista=Baja\n"
-                    + "txt_NOMBRE=O'Brien \"Ñ\"\nchk_ACEPTO=S\nbtn_Enviar=\n", "http://127.0.0.1:" + puerto + "/Jacada")) {
-                    Assert.True(recibido.Task.Wait(40000), "el formulario no llegó");
-                    NameValueCollection q = recibido.Task.Result;
-                    Assert.Equal(new[] { "2", "O'Brien \"Ñ\"", "S", "Enviar" }, new[] { q["cbo_Lista"], q["txt_NOMBRE"], q["chk_ACEPTO"], q["btn_Enviar"] });
-                    // One section with ATR01 is mobile mode: "OK" in the error log, and the program ends.
-                    Assert.True(p.Termina(), p.Salida.ToString());
-                    Assert.Equal("OK", Programa.Fichero(Programa.Maquina + "_errss.log"));
-                }
-            }
-            finally {
-                servidor.Close();
+            using (var sitio = new Sitio(ruta => ruta == "/recibido" ? "<p>Recibido</p>" : Pagina))
+            using (Programa p = sistema.Arranca("[CONF]\nopcion=ATR01\n[DATOS1]\nelm_=NOMBRE\ncbo_Lista=Baja\n"
+                + "txt_NOMBRE=O'Brien \"Ñ\"\nchk_ACEPTO=S\nitv_button=Calcular\nbtn_Enviar=\n", sitio.Url + "formulario")) {
+                Programa.Espera(() => sitio.Pedidos("/recibido").Length > 0, "el formulario");
+                NameValueCollection q = sitio.Pedidos("/recibido")[0].QueryString;
+                Assert.Equal(new[] { "2", "O'Brien \"Ñ\"", "S", "1", "Enviar" }, new[] { q["Lista"], q["NOMBRE"], q["ACEPTO"], q["veces"], q["Enviar"] });
+                // One section with ATR01 is mobile mode: "OK" in the error log, and the program ends.
+                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.Equal("OK", Programa.Fichero(Programa.Maquina + "_errss.log"));
+                Assert.Single(sitio.Pedidos("/recibido"));
             }
         }
 

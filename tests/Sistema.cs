@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -39,6 +42,41 @@ namespace sRedCdo.Tests {
         public void Dispose() {
             proceso.Kill();
             proceso.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// A site of the test's own on a free port: each request is kept and answered with the page
+    /// that responde gives for its path.
+    /// </summary>
+    public sealed class Sitio : IDisposable {
+        public readonly string Url = "http://127.0.0.1:" + Programa.PuertoLibre() + "/";
+        private readonly List<HttpListenerRequest> pedidos = new List<HttpListenerRequest>();
+        private readonly HttpListener servidor = new HttpListener();
+
+        public Sitio(Func<string, string> responde) {
+            servidor.Prefixes.Add(Url);
+            servidor.Start();
+            Task.Run(() => {
+                while (servidor.IsListening) {
+                    HttpListenerContext c = servidor.GetContext();
+                    lock (pedidos) pedidos.Add(c.Request);
+                    byte[] cuerpo = Encoding.UTF8.GetBytes(responde(c.Request.Url.AbsolutePath));
+                    c.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
+                    c.Response.Close();
+                }
+            });
+        }
+
+        /// <summary>
+        /// The requests for that path, in order.
+        /// </summary>
+        public HttpListenerRequest[] Pedidos(string ruta) {
+            lock (pedidos) return pedidos.Where(r => r.Url.AbsolutePath == ruta).ToArray();
+        }
+
+        public void Dispose() {
+            servidor.Close();
         }
     }
 
