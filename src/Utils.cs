@@ -137,6 +137,19 @@ namespace sRedCdo {
         }
 
         /// <summary>
+        /// Opens the file with its associated program; mono's shell execute on Unix never runs
+        /// xdg-open for a document, so there xdg-open is started itself.
+        /// </summary>
+        public static void AbreFichero(string fichero) {
+            if (Environment.OSVersion.Platform == PlatformID.Unix) {
+                Process.Start(new ProcessStartInfo("xdg-open", "\"" + fichero + "\"") { UseShellExecute = false });
+            }
+            else {
+                Process.Start(fichero);
+            }
+        }
+
+        /// <summary>
         /// Fills the PDF form that the FDF names with the FDF's values and saves it beside the FDF,
         /// e.g. x.fdf gives x_fdf.pdf, so the report saved as x.pdf stays. Returns that PDF's path.
         /// </summary>

@@ -279,14 +279,14 @@ namespace sRedCdo {
                 lblBarraMenu.Text = "PDF Guardado en " + e.Item.FullPath;
                 // Opens the saved file with its associated program. For an FDF, the path that
                 // Utils.ProcesarFDF returns is opened.
-                Process.Start(e.Item.FullPath);
+                Utils.AbreFichero(e.Item.FullPath);
                 m_NewWindowForm.Close();
                 Utils.muestraMensaje("", "Splash");
 
             }
             if (grabaPdfs && e.Item.MimeType == "application/vnd.fdf") {
                 lblBarraMenu.Text = "FDF Guardado en " + e.Item.FullPath;
-                Process.Start(Utils.ProcesarFDF(e.Item.FullPath));
+                Utils.AbreFichero(Utils.ProcesarFDF(e.Item.FullPath));
                 m_NewWindowForm.Close();
                 Utils.muestraMensaje("", "Splash");
             }

@@ -16,16 +16,28 @@ namespace sRedCdo.Tests {
         }
 
         /// <summary>
-        /// The first report is saved as the path given. Opening it with its program fails under
-        /// Debian's mono (its shell execute never runs xdg-open): the program's fatal error.
+        /// With a pdf path each report is saved under its name and opened (xdg-open, which the tests
+        /// only record), the FDF too as its filled PDF, and the program goes on.
         /// </summary>
         [Fact]
-        public void ElPrimerInformeSeGuardaComoLaRutaDada() {
-            string pdf = Path.Combine(Path.GetTempPath(), Sistema.NuevoNif() + ".pdf");
-            using (Programa p = sistema.Arranca(Sistema.Alta("Alta", Path.GetFileNameWithoutExtension(pdf), DateTime.Today), Sistema.Atr01, pdf)) {
-                Programa.Espera(() => Programa.Cierra("Error"), "el error al abrirlo");
-                Assert.Contains("(Resolucion - Alta)", File.ReadAllText(pdf));
-                Assert.True(p.Termina(), p.Salida.ToString());
+        public void ConRutaPdfCadaInformeSeGuardaYSeAbre() {
+            string nif = Sistema.NuevoNif(), x = Path.Combine(Path.GetTempPath(), nif), abiertos = Path.Combine(sistema.Casa, "abiertos");
+            File.Delete(abiertos);
+            using (Programa p = sistema.Arranca(Sistema.Alta("Alta", nif, DateTime.Today), Sistema.Atr01, x + ".pdf")) {
+                string[] informes = { x + ".pdf", x + "_IDC.pdf", x + "_2.pdf", x + "_fdf.pdf" };
+                Programa.Espera(() => File.Exists(abiertos) && File.ReadAllLines(abiertos).Length == 4, "los cuatro informes abiertos");
+                Assert.Equal(informes, File.ReadAllLines(abiertos));
+                Assert.Contains("(Resolucion - Alta)", File.ReadAllText(informes[0]));
+                Assert.Contains("(Informe de Datos para la Cotizacion - Alta)", File.ReadAllText(informes[1]));
+                Assert.Contains("(Justificante - Alta)", File.ReadAllText(informes[2]));
+                Assert.Contains("/V (" + nif + ") /T (NIF)", File.ReadAllText(x + ".fdf"));
+                using (PdfDocument pdf = PdfReader.Open(informes[3], PdfDocumentOpenMode.Import)) {
+                    var campos = pdf.AcroForm.Elements.GetArray("/Fields").Elements.Items
+                        .Select(r => (PdfDictionary)((PdfReference)r).Value).ToDictionary(d => d.Elements.GetString("/T"), d => d.Elements.GetString("/V"));
+                    Assert.Equal(new[] { nif, "Alta" }, new[] { "NIF", "ACCION" }.Select(n => campos[n]));
+                }
+                Assert.False(p.Termina(2), p.Salida.ToString());
+                Assert.Equal(IntPtr.Zero, NativeMethods.FindWindow("Error"));
             }
         }
 
@@ -36,18 +48,6 @@ namespace sRedCdo.Tests {
             int antes = ventanas();
             using (sistema.Arranca(Sistema.Alta("Alta", Sistema.NuevoNif(), DateTime.Today), Sistema.Atr01)) {
                 Programa.Espera(() => ventanas() >= antes + 4, "las ventanas de los cuatro informes");
-            }
-        }
-
-        [Fact]
-        public void ElFdfRellenaElFormularioPdfQueNombra() {
-            string fdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fdf");
-            File.WriteAllText(fdf, "%FDF-1.2\n1 0 obj\n<< /FDF << /F (http://127.0.0.1:" + (sistema.Portal.Puerto + 1)
-                + "/formularios/IDC.pdf) /Fields [ << /V (12345678Z) /T (NIF) >> << /V (Baja) /T (ACCION) >> ] >> >>\nendobj\n");
-            using (PdfDocument pdf = PdfReader.Open(Utils.ProcesarFDF(fdf), PdfDocumentOpenMode.Import)) {
-                var campos = pdf.AcroForm.Elements.GetArray("/Fields").Elements.Items
-                    .Select(r => (PdfDictionary)((PdfReference)r).Value).ToDictionary(d => d.Elements.GetString("/T"), d => d.Elements.GetString("/V"));
-                Assert.Equal(new[] { "12345678Z", "Baja", "" }, new[] { "NIF", "ACCION", "FECHA" }.Select(n => campos[n]));
             }
         }
 

@@ -13,7 +13,8 @@ using Xunit;
 namespace sRedCdo.Tests {
     /// <summary>
     /// The real program, started as README says (mono sRedCdo.exe under this X display) with a HOME
-    /// of its own, where its certificate store and settings live.
+    /// of its own, where its certificate store and settings live, and whose bin/xdg-open only
+    /// records in HOME/abiertos what it is asked to open.
     /// </summary>
     public sealed class Programa : IDisposable {
         public static readonly string Carpeta = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
@@ -28,6 +29,7 @@ namespace sRedCdo.Tests {
                 WorkingDirectory = Carpeta, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
             psi.EnvironmentVariables["HOME"] = casa;
+            psi.EnvironmentVariables["PATH"] = Path.Combine(casa, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["EO_HOST_RESOLVER_RULES"] = reglas;
             proceso = Process.Start(psi);
@@ -139,7 +141,9 @@ namespace sRedCdo.Tests {
         /// </summary>
         public static string NuevaCasa(bool conCertificado) {
             string casa = Path.Combine(Path.GetTempPath(), "casa-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(casa);
+            Directory.CreateDirectory(Path.Combine(casa, "bin"));
+            File.WriteAllText(Path.Combine(casa, "bin/xdg-open"), "#!/bin/sh\necho \"$1\" >> \"$HOME/abiertos\"\n");
+            Ejecuta("chmod", "+x " + casa + "/bin/xdg-open");
             if (conCertificado) {
                 string cer = Path.Combine(casa, "prueba.cer");
                 Ejecuta("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=PRUEBA -keyout " + casa + "/k.pem -outform DER -out " + cer);
