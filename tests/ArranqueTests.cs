@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -36,6 +37,29 @@ namespace sRedCdo.Tests {
                 Assert.True(p.Termina(), p.Salida.ToString());
                 Assert.Equal("OK", Programa.Fichero(Programa.Maquina + "_errss.log"));
                 Assert.Single(sitio.Pedidos("/recibido"));
+            }
+        }
+
+        /// <summary>
+        /// The window shows the page as Chromium draws it, below the top bar, and a click on the
+        /// page reaches it.
+        /// </summary>
+        [Fact]
+        public void LaVentanaMuestraLaPaginaYLeLlevaLosClics() {
+            using (var sitio = new Sitio(ruta => "<html><body style='margin:0'><div style='height:300px;background:#00c000'></div>"
+                + "<a href='/siguiente' style='display:block;height:100px'>Siguiente</a><form id='f'><input name='VER'></form></body></html>"))
+            using (sistema.Arranca("[CONF]\nopcion=VER\n[DATOS1]\nelm_=VER\n", sitio.Url + "pagina")) {
+                Programa.Espera(() => {
+                    Rectangle r = Programa.Enfoca("Conexion Sistema Red");
+                    using (var pixel = new Bitmap(1, 1)) {
+                        using (Graphics g = Graphics.FromImage(pixel)) {
+                            g.CopyFromScreen(r.X + 150, r.Y + 30 + 150, 0, 0, new Size(1, 1));
+                        }
+                        return pixel.GetPixel(0, 0).ToArgb() == Color.FromArgb(0, 192, 0).ToArgb();
+                    }
+                }, "el color de la página");
+                Programa.Pulsa("Conexion Sistema Red", 150, 30 + 350);
+                Programa.Espera(() => sitio.Pedidos("/siguiente").Length > 0, "el enlace");
             }
         }
 

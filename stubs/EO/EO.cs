@@ -2,6 +2,7 @@
 // serves: only the members that src/ calls. It is not a browser of its own: each WebView is a page of
 // Debian's headless Chromium (/usr/bin/chromium), driven through PuppeteerSharp, one Chromium process
 // for the whole program. Every event is raised on the UI thread. PDFs are always downloaded.
+// A WebControl shows its page as Chromium's screenshot and hands clicks and keys on to it.
 // Chromium's protocol cannot hand a client certificate to TLS: NeedClientCertificate is raised before
 // the first request to each https host and the certificate given is kept for that host, but it is
 // never presented to the server.
@@ -9,6 +10,7 @@
 // other addresses and then accepts any server certificate.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
@@ -209,7 +211,7 @@ namespace EO.WebBrowser
         // Created on the UI thread by the first WebView; every event is posted through it.
         private static Control ui;
 
-        private readonly TaskCompletionSource<IPage> pagina = new TaskCompletionSource<IPage>();
+        internal readonly TaskCompletionSource<IPage> pagina = new TaskCompletionSource<IPage>();
         private readonly Dictionary<string, DownloadItem> descargas = new Dictionary<string, DownloadItem>();
         private string url = "about:blank";
         // The id of the page's main frame, which is also its target's id.
@@ -735,10 +737,141 @@ namespace EO.WebBrowser.DOM
 namespace EO.WinForm
 {
     /// <summary>
-    /// Hosts a WebView. The page itself is drawn by headless Chromium, so this is a plain panel.
+    /// Hosts a WebView and shows its page as headless Chromium draws it, at the control's size:
+    /// Chromium's screenshot after each load and about once a second while the control is visible.
+    /// A click clicks the page at that point; typed characters, Enter, Tab, Backspace and the arrows
+    /// go to the page's focused element.
     /// </summary>
     public class WebControl : Control
     {
-        public EO.WebBrowser.WebView WebView { get; set; }
+        private static readonly Dictionary<Keys, string> teclas = new Dictionary<Keys, string>
+        {
+            { Keys.Enter, "Enter" }, { Keys.Tab, "Tab" }, { Keys.Back, "Backspace" }, { Keys.Left, "ArrowLeft" },
+            { Keys.Right, "ArrowRight" }, { Keys.Up, "ArrowUp" }, { Keys.Down, "ArrowDown" }
+        };
+        private readonly System.Windows.Forms.Timer reloj = new System.Windows.Forms.Timer { Interval = 1000 };
+        private EO.WebBrowser.WebView webView;
+        private Image imagen;
+        // What goes to the page (size, input, screenshots) goes in order.
+        private Task cola = Task.CompletedTask;
+
+        public WebControl()
+        {
+            DoubleBuffered = true;
+            reloj.Tick += (s, e) =>
+            {
+                if (cola.IsCompleted)
+                    Captura();
+            };
+            reloj.Start();
+        }
+
+        public EO.WebBrowser.WebView WebView
+        {
+            get { return webView; }
+            set
+            {
+                webView = value;
+                webView.LoadCompleted += (s, e) => Captura();
+                OnSizeChanged(EventArgs.Empty);
+            }
+        }
+
+        protected override void OnSizeChanged(EventArgs e)
+        {
+            base.OnSizeChanged(e);
+            int ancho = Width, alto = Height;
+            if (ancho > 0 && alto > 0)
+                EnCola(page => page.SetViewportAsync(new ViewPortOptions { Width = ancho, Height = alto }));
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            if (imagen != null)
+                e.Graphics.DrawImageUnscaled(imagen, 0, 0);
+        }
+
+        protected override void OnMouseClick(MouseEventArgs e)
+        {
+            base.OnMouseClick(e);
+            Focus();
+            if (e.Button == MouseButtons.Left)
+                Envia(page => page.Mouse.ClickAsync(e.X, e.Y));
+        }
+
+        protected override bool IsInputKey(Keys keyData)
+        {
+            return teclas.ContainsKey(keyData) || base.IsInputKey(keyData);
+        }
+
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            base.OnKeyDown(e);
+            if (teclas.TryGetValue(e.KeyData, out string tecla))
+                Envia(page => page.Keyboard.PressAsync(tecla));
+        }
+
+        protected override void OnKeyPress(KeyPressEventArgs e)
+        {
+            base.OnKeyPress(e);
+            string texto = e.KeyChar.ToString();
+            if (!char.IsControl(e.KeyChar))
+                Envia(page => page.Keyboard.SendCharacterAsync(texto));
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                reloj.Dispose();
+            base.Dispose(disposing);
+        }
+
+        private void Envia(Func<IPage, Task> entrada)
+        {
+            EnCola(entrada);
+            Captura();
+        }
+
+        /// <summary>
+        /// Chromium's picture of the page, shown once it comes; nothing while the control is hidden.
+        /// </summary>
+        private void Captura()
+        {
+            if (!Visible)
+                return;
+            EnCola(async page =>
+            {
+                byte[] png = await page.ScreenshotDataAsync(new ScreenshotOptions { Type = ScreenshotType.Png });
+                Image nueva;
+                using (var datos = new MemoryStream(png))
+                using (Image leida = Image.FromStream(datos))
+                    nueva = new Bitmap(leida);
+                BeginInvoke((MethodInvoker)(() =>
+                {
+                    imagen?.Dispose();
+                    imagen = nueva;
+                    Invalidate();
+                }));
+            });
+        }
+
+        private void EnCola(Func<IPage, Task> accion)
+        {
+            EO.WebBrowser.WebView vista = webView;
+            if (vista == null)
+                return;
+            cola = cola.ContinueWith(async t =>
+            {
+                try
+                {
+                    await accion(await vista.pagina.Task);
+                }
+                catch (Exception e)
+                {
+                    EO.Base.Runtime.Log("WebControl: " + e.Message);
+                }
+            }).Unwrap();
+        }
     }
 }
