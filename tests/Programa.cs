@@ -72,7 +72,14 @@ namespace sRedCdo.Tests {
         /// Accepts the certificate dialog with the keys given (Return takes the first certificate).
         /// </summary>
         public Programa Acepta(string teclas = "Return") {
-            Teclea("Seleccionar un certificado", teclas);
+            try {
+                Teclea("Seleccionar un certificado", teclas);
+            }
+            catch {
+                // Not yet handed to a using: a program left running would take the next test's keys.
+                Dispose();
+                throw;
+            }
             return this;
         }
 
@@ -80,7 +87,7 @@ namespace sRedCdo.Tests {
         /// Raises and focuses the window with that caption; its place on the screen.
         /// </summary>
         public static Rectangle Enfoca(string titulo) {
-            string g = Xdotool("search --sync --name \"^" + titulo + "$\" windowraise windowfocus --sync getwindowgeometry --shell");
+            string g = Xdotool("search --sync --onlyvisible --name \"^" + titulo + "$\" windowraise windowfocus --sync getwindowgeometry --shell");
             Func<string, int> valor = n => int.Parse(Regex.Match(g, n + "=(\\d+)").Groups[1].Value);
             return new Rectangle(valor("X"), valor("Y"), valor("WIDTH"), valor("HEIGHT"));
         }
