@@ -34,7 +34,7 @@ namespace sRedCdo.Tests {
                 NameValueCollection q = sitio.Pedidos("/recibido")[0].QueryString;
                 Assert.Equal(new[] { "2", "O'Brien \"Ñ\"", "S", "1", "Enviar" }, new[] { q["Lista"], q["NOMBRE"], q["ACEPTO"], q["veces"], q["Enviar"] });
                 // One section with ATR01 is mobile mode: "OK" in the error log, and the program ends.
-                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.True(p.Termina(), p.Salida);
                 Assert.Equal("OK", Programa.Fichero(Programa.Maquina + "_errss.log"));
                 Assert.Single(sitio.Pedidos("/recibido"));
             }
@@ -70,7 +70,7 @@ namespace sRedCdo.Tests {
         public void DatosMalFormadosAvisanYElProgramaTermina(string datos, string terminacion) {
             using (Programa p = sistema.Arranca(datos, Sistema.Atr01)) {
                 Programa.Espera(() => Programa.Cierra("Aviso"), "el aviso");
-                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.True(p.Termina(), p.Salida);
                 Assert.Contains(terminacion, Programa.Fichero("info.log"));
                 Assert.Equal(IntPtr.Zero, NativeMethods.FindWindow("Conexion Sistema Red"));
             }
@@ -81,7 +81,7 @@ namespace sRedCdo.Tests {
             string casa = Programa.NuevaCasa(false);
             using (var p = new Programa(casa, "", Programa.Datos(Sistema.Movil("Alta", Sistema.NuevoNif())), Sistema.Atr01)) {
                 Programa.Espera(() => Programa.Cierra("Error"), "el error");
-                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.True(p.Termina(), p.Salida);
             }
             Directory.Delete(casa, true);
         }
@@ -114,7 +114,7 @@ namespace sRedCdo.Tests {
                 Programa.Pulsa("Conexion Sistema Red", 60, 15);
                 Programa.Teclea("Confirmacion Limpiar Certificado", "Return");
                 Programa.Espera(() => Programa.Cierra("Información"), "el certificado reseteado");
-                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.True(p.Termina(), p.Salida);
             }
             Assert.Equal("", Recordado(casa));
             Directory.Delete(casa, true);
@@ -126,7 +126,7 @@ namespace sRedCdo.Tests {
             using (var portal = new Portal(true))
             using (var p = new Programa(casa, portal.Reglas, Programa.Datos(Sistema.Movil("Alta", Sistema.NuevoNif())), Sistema.Atr01)) {
                 Programa.Espera(() => Programa.Cierra("Error"), "el error");
-                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.True(p.Termina(), p.Salida);
                 Assert.Contains("Terminate 96", Programa.Fichero("info.log"));
             }
             Assert.Equal("", Recordado(casa));
@@ -139,7 +139,7 @@ namespace sRedCdo.Tests {
             Directory.Delete(Path.Combine(casa, ".config/.mono/certs"), true);
             using (var p = new Programa(casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Movil("Alta", Sistema.NuevoNif())), Sistema.Atr01)) {
                 Programa.Espera(() => Programa.Cierra("Error"), "el error");
-                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.True(p.Termina(), p.Salida);
                 Assert.Contains("Error al Cargar el Certificado Digital", Programa.Fichero(Programa.Maquina + "_errss.log"));
             }
             Directory.Delete(casa, true);

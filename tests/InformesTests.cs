@@ -36,7 +36,7 @@ namespace sRedCdo.Tests {
                         .Select(r => (PdfDictionary)((PdfReference)r).Value).ToDictionary(d => d.Elements.GetString("/T"), d => d.Elements.GetString("/V"));
                     Assert.Equal(new[] { nif, "Alta" }, new[] { "NIF", "ACCION" }.Select(n => campos[n]));
                 }
-                Assert.False(p.Termina(2), p.Salida.ToString());
+                Assert.False(p.Termina(2), p.Salida);
                 Assert.Equal(IntPtr.Zero, NativeMethods.FindWindow("Error"));
             }
         }

@@ -21,7 +21,7 @@ namespace sRedCdo.Tests {
                 Programa.Limpia();
                 using (var q = new Programa(sistema.Casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Alta", segundo, DateTime.Today)), Sistema.Atr01)) {
                     // No certificate dialog: the second start hands its request over and ends.
-                    Assert.True(q.Termina(20), q.Salida.ToString());
+                    Assert.True(q.Termina(20), q.Salida);
                 }
                 Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK" && sistema.Portal.Log.Contains("nif=" + segundo), "la segunda alta en la misma ventana");
             }

@@ -62,7 +62,7 @@ namespace sRedCdo.Tests {
 
         private void Comprueba(string nif, string esperado) {
             using (Programa p = sistema.Arranca(Sistema.Alta("Alta", nif, DateTime.Today), "_" + Sistema.Atr01 + "&SDFNUMPFI=" + nif)) {
-                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.True(p.Termina(), p.Salida);
                 Assert.Contains(esperado, Programa.Fichero(Programa.Maquina + "_comp.log"));
             }
         }
@@ -76,7 +76,7 @@ namespace sRedCdo.Tests {
         [Fact]
         public void MovilGrabaYTermina() {
             using (Programa p = sistema.Arranca(Sistema.Movil("Alta", Sistema.NuevoNif()), Sistema.Atr01)) {
-                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.True(p.Termina(), p.Salida);
                 Assert.Equal("OK", Programa.Fichero(Programa.Maquina + "_errss.log"));
             }
         }
@@ -85,7 +85,7 @@ namespace sRedCdo.Tests {
         public void MovilRechazadoAvisaYTermina() {
             using (Programa p = sistema.Arranca(Sistema.Movil("Alta", "00000000A"), Sistema.Atr01)) {
                 Programa.Espera(() => Programa.Cierra("Aviso"), "el aviso");
-                Assert.True(p.Termina(), p.Salida.ToString());
+                Assert.True(p.Termina(), p.Salida);
                 Assert.Equal("ERROR", Programa.Fichero(Programa.Cic));
             }
         }

@@ -21,7 +21,7 @@ namespace sRedCdo.Tests {
             "../../../../src/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name, "net48"));
         public static readonly string Maquina = Program.maquina;
         public static readonly string Cic = Maquina + "_alta.cic";
-        public readonly StringBuilder Salida = new StringBuilder();
+        private readonly StringBuilder salida = new StringBuilder();
         private readonly Process proceso;
 
         public Programa(string casa, string reglas, params string[] args) {
@@ -33,10 +33,17 @@ namespace sRedCdo.Tests {
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["EO_HOST_RESOLVER_RULES"] = reglas;
             proceso = Process.Start(psi);
-            proceso.OutputDataReceived += (s, e) => { lock (Salida) Salida.AppendLine(e.Data); };
-            proceso.ErrorDataReceived += (s, e) => { lock (Salida) Salida.AppendLine(e.Data); };
+            proceso.OutputDataReceived += (s, e) => { lock (salida) salida.AppendLine(e.Data); };
+            proceso.ErrorDataReceived += (s, e) => { lock (salida) salida.AppendLine(e.Data); };
             proceso.BeginOutputReadLine();
             proceso.BeginErrorReadLine();
+        }
+
+        /// <summary>
+        /// What the program has printed so far; its output is still read after it ends.
+        /// </summary>
+        public string Salida {
+            get { lock (salida) return salida.ToString(); }
         }
 
         public static int PuertoLibre() {
@@ -84,10 +91,12 @@ namespace sRedCdo.Tests {
         }
 
         /// <summary>
-        /// Raises and focuses the window with that caption; its place on the screen.
+        /// Raises and focuses the window with that caption; its place on the screen. Debian's xdotool
+        /// ends with BadWindow when any window goes away during its search, so it is asked again.
         /// </summary>
         public static Rectangle Enfoca(string titulo) {
-            string g = Xdotool("search --sync --onlyvisible --name \"^" + titulo + "$\" windowraise windowfocus --sync getwindowgeometry --shell");
+            string g = "";
+            Espera(() => (g = Xdotool("search --sync --onlyvisible --name \"^" + titulo + "$\" windowraise windowfocus --sync getwindowgeometry --shell")).Contains("HEIGHT="), "la ventana " + titulo);
             Func<string, int> valor = n => int.Parse(Regex.Match(g, n + "=(\\d+)").Groups[1].Value);
             return new Rectangle(valor("X"), valor("Y"), valor("WIDTH"), valor("HEIGHT"));
         }
@@ -108,11 +117,16 @@ namespace sRedCdo.Tests {
             Xdotool("mousemove --sync " + (r.X + (x < 0 ? r.Width + x : x)) + " " + (r.Y + y) + " click 1");
         }
 
+        /// <summary>
+        /// Asks until the condition holds; it is asked no more once it has held (closing a window holds once).
+        /// </summary>
         public static void Espera(Func<bool> condicion, string que, int segundos = 40) {
-            for (int i = 0; i < segundos * 10 && !condicion(); i++) {
+            bool cumplida = condicion();
+            for (int i = 0; i < segundos * 10 && !cumplida; i++) {
                 Thread.Sleep(100);
+                cumplida = condicion();
             }
-            Assert.True(condicion(), "Esperando " + que);
+            Assert.True(cumplida, "Esperando " + que);
         }
 
         /// <summary>
