@@ -118,11 +118,13 @@ namespace sRedCdo.Tests {
         }
 
         /// <summary>
-        /// Asks until the condition holds; it is asked no more once it has held (closing a window holds once).
+        /// Asks until the condition holds, for that many seconds; it is asked no more once it has held
+        /// (closing a window holds once).
         /// </summary>
         public static void Espera(Func<bool> condicion, string que, int segundos = 40) {
+            Stopwatch reloj = Stopwatch.StartNew();
             bool cumplida = condicion();
-            for (int i = 0; i < segundos * 10 && !cumplida; i++) {
+            while (!cumplida && reloj.Elapsed.TotalSeconds < segundos) {
                 Thread.Sleep(100);
                 cumplida = condicion();
             }
