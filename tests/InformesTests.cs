@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using PdfSharp.Pdf;
@@ -41,13 +42,47 @@ namespace sRedCdo.Tests {
             }
         }
 
+        /// <summary>
+        /// Without a pdf path each report opens in a window of its own, and the three PDFs are shown
+        /// there by the browser's viewer. The FDF, which no browser shows, is downloaded.
+        /// </summary>
         [Fact]
         public void SinRutaPdfCadaInformeSeMuestraEnSuVentana() {
-            Func<int> ventanas = () => Programa.Xdotool("search --onlyvisible --maxdepth 1 --name \"^$\"")
-                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
-            int antes = ventanas();
+            Func<string[]> ventanas = () => Programa.Xdotool("search --onlyvisible --maxdepth 1 --name \"^$\"")
+                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] antes = null;
+            // The X server's own window is always there: an empty answer is a search that failed.
+            Programa.Espera(() => (antes = ventanas()).Length > 0, "las ventanas de antes");
             using (sistema.Arranca(Sistema.Alta("Alta", Sistema.NuevoNif(), DateTime.Today), Sistema.Atr01)) {
-                Programa.Espera(() => ventanas() >= antes + 4, "las ventanas de los cuatro informes");
+                Programa.Espera(() => ventanas().Except(antes).Count() >= 4, "las ventanas de los cuatro informes");
+                Programa.Espera(() => ventanas().Except(antes).Count(MuestraUnInforme) == 3, "los tres PDF en sus ventanas");
+            }
+        }
+
+        /// <summary>
+        /// Raises the window and reads it from the screen once it has been drawn: a white page
+        /// with dark text on it, as the viewer shows a report, not one colour.
+        /// </summary>
+        private static bool MuestraUnInforme(string ventana) {
+            string g = Programa.Xdotool("windowraise " + ventana + " sleep 0.5 getwindowgeometry --shell " + ventana);
+            if (!g.Contains("HEIGHT=")) {
+                return false;
+            }
+            Rectangle r = Programa.Geometria(g);
+            using (var imagen = new Bitmap(r.Width, r.Height)) {
+                using (Graphics grafico = Graphics.FromImage(imagen)) {
+                    grafico.CopyFromScreen(r.X, r.Y, 0, 0, r.Size);
+                }
+                int texto = 0;
+                for (int y = 0; y < r.Height; y++) {
+                    float[] luz = Enumerable.Range(0, r.Width).Select(x => imagen.GetPixel(x, y).GetBrightness()).ToArray();
+                    // A row of the page, and in it the dark points with the page's white on both sides.
+                    if (luz.Count(l => l > 0.97) > r.Width * 0.4) {
+                        texto += Enumerable.Range(3, r.Width - 6).Count(x => luz[x] < 0.4
+                            && luz.Skip(x - 3).Take(3).Any(l => l > 0.97) && luz.Skip(x + 1).Take(3).Any(l => l > 0.97));
+                    }
+                }
+                return texto >= 50;
             }
         }
 

@@ -97,6 +97,13 @@ namespace sRedCdo.Tests {
         public static Rectangle Enfoca(string titulo) {
             string g = "";
             Espera(() => (g = Xdotool("search --sync --onlyvisible --name \"^" + titulo + "$\" windowraise windowfocus --sync getwindowgeometry --shell")).Contains("HEIGHT="), "la ventana " + titulo);
+            return Geometria(g);
+        }
+
+        /// <summary>
+        /// The place on the screen that xdotool's getwindowgeometry --shell printed.
+        /// </summary>
+        public static Rectangle Geometria(string g) {
             Func<string, int> valor = n => int.Parse(Regex.Match(g, n + "=(\\d+)").Groups[1].Value);
             return new Rectangle(valor("X"), valor("Y"), valor("WIDTH"), valor("HEIGHT"));
         }

@@ -1,7 +1,8 @@
 // Stand-in for EO.WebBrowser, EO.WinForm and EO.Base, the embedded Chromium browser that no registry
 // serves: only the members that src/ calls. It is not a browser of its own: each WebView is a page of
 // Debian's headless Chromium (/usr/bin/chromium), driven through PuppeteerSharp, one Chromium process
-// for the whole program. Every event is raised on the UI thread. PDFs are always downloaded.
+// for the whole program. Every event is raised on the UI thread. A PDF or FDF is downloaded when
+// ShouldForceDownload forces it; otherwise a PDF is shown in its page by Chromium's PDF viewer.
 // A WebControl shows its page as Chromium's screenshot and hands clicks and keys on to it.
 // Chromium's protocol cannot hand a client certificate to TLS: NeedClientCertificate is raised before
 // the first request to each https host and the certificate given is kept for that host, but it is
@@ -540,9 +541,7 @@ namespace EO.WebBrowser
         {
             string perfil = Path.Combine(Path.GetTempPath(), "eo-" + Guid.NewGuid().ToString("N"));
             carpetaDescargas = Path.Combine(perfil, "Descargas");
-            Directory.CreateDirectory(Path.Combine(perfil, "Default"));
             Directory.CreateDirectory(carpetaDescargas);
-            File.WriteAllText(Path.Combine(perfil, "Default", "Preferences"), "{\"plugins\":{\"always_open_pdf_externally\":true}}");
             var args = new List<string> { "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run",
                 "--disable-background-networking", "--disable-component-update", "--disable-sync" };
             string reglas = Environment.GetEnvironmentVariable("EO_HOST_RESOLVER_RULES");
@@ -574,7 +573,8 @@ namespace EO.WebBrowser
             sesion = await browser.CreateCDPSessionAsync();
             sesion.MessageReceived += Sesion_MessageReceived;
             await sesion.SendAsync("Browser.setDownloadBehavior", new { behavior = "allowAndName", downloadPath = carpetaDescargas, eventsEnabled = true });
-            // Each document's response is seen here, popups' too, for the mime type of a download.
+            // Each document's response is seen here, popups' too, for the mime type of a download and
+            // to ask whether a PDF or FDF is forced to download.
             await sesion.SendAsync("Fetch.enable", new { patterns = new[] { new { urlPattern = "*", resourceType = "Document", requestStage = "Response" } } });
             return browser;
         }
@@ -621,10 +621,25 @@ namespace EO.WebBrowser
                 string tipo = datos.TryGetProperty("responseHeaders", out JsonElement cabeceras) ? cabeceras.EnumerateArray()
                     .Where(c => c.GetProperty("name").GetString().Equals("content-type", StringComparison.OrdinalIgnoreCase))
                     .Select(c => c.GetProperty("value").GetString().Split(';')[0].Trim().ToLowerInvariant()).FirstOrDefault() : null;
-                lock (cerrojo) mimeTypes[datos.GetProperty("frameId").GetString()] = tipo;
+                string frame = datos.GetProperty("frameId").GetString();
+                lock (cerrojo) mimeTypes[frame] = tipo;
+                WebView vista = tipo == "application/pdf" || tipo == "application/vnd.fdf" ? Vista(v => v.marco == frame) : null;
                 try
                 {
-                    await sesion.SendAsync("Fetch.continueResponse", new { requestId = datos.GetProperty("requestId").GetString() });
+                    string requestId = datos.GetProperty("requestId").GetString();
+                    if (vista != null && await vista.ForzarDescarga(tipo, datos.GetProperty("request").GetProperty("url").GetString()))
+                        // A forced one is saved as an attachment is.
+                        await sesion.SendAsync("Fetch.continueResponse", new
+                        {
+                            requestId,
+                            responseCode = datos.GetProperty("responseStatusCode").GetInt32(),
+                            responseHeaders = cabeceras.EnumerateArray()
+                                .Where(c => !c.GetProperty("name").GetString().Equals("content-disposition", StringComparison.OrdinalIgnoreCase))
+                                .Select(c => new { name = c.GetProperty("name").GetString(), value = c.GetProperty("value").GetString() })
+                                .Concat(new[] { new { name = "Content-Disposition", value = "attachment" } }).ToArray()
+                        });
+                    else
+                        await sesion.SendAsync("Fetch.continueResponse", new { requestId });
                 }
                 catch (PuppeteerException ex)
                 {
@@ -660,9 +675,30 @@ namespace EO.WebBrowser
             dueña?.Post(() => dueña.SigueDescarga(guid, total, recibidos, estado));
         }
 
+        /// <summary>
+        /// ShouldForceDownload on the UI thread, after the NewWindow of a popup, before the response
+        /// goes on.
+        /// </summary>
+        private Task<bool> ForzarDescarga(string mimeType, string url)
+        {
+            var respuesta = new TaskCompletionSource<bool>();
+            Post(() =>
+            {
+                var args = new ShouldForceDownloadEventArgs(mimeType, url);
+                try
+                {
+                    ShouldForceDownload?.Invoke(this, args);
+                }
+                finally
+                {
+                    respuesta.TrySetResult(args.ForceDownload);
+                }
+            });
+            return respuesta.Task;
+        }
+
         private void EmpiezaDescarga(string guid, DownloadItem item, string nombre)
         {
-            ShouldForceDownload?.Invoke(this, new ShouldForceDownloadEventArgs(item.MimeType, item.Url));
             var args = new BeforeDownloadEventArgs(item) { FilePath = Path.Combine(carpetaDescargas, nombre) };
             BeforeDownload?.Invoke(this, args);
             item.FullPath = args.FilePath;
@@ -842,7 +878,9 @@ namespace EO.WinForm
                 return;
             EnCola(async page =>
             {
-                byte[] png = await page.ScreenshotDataAsync(new ScreenshotOptions { Type = ScreenshotType.Png });
+                // PuppeteerSharp's own screenshot stops answering once a page shows a PDF.
+                JsonElement? captura = await page.Client.SendAsync("Page.captureScreenshot", new { format = "png" });
+                byte[] png = Convert.FromBase64String(captura.Value.GetProperty("data").GetString());
                 Image nueva;
                 using (var datos = new MemoryStream(png))
                 using (Image leida = Image.FromStream(datos))
