@@ -152,20 +152,14 @@ namespace EO.WebBrowser
 
     public class ShouldForceDownloadEventArgs : EventArgs
     {
-        internal ShouldForceDownloadEventArgs(string mimeType, string url)
-        {
-            MimeType = mimeType;
-            Url = url;
-        }
+        internal ShouldForceDownloadEventArgs(string mimeType) { MimeType = mimeType; }
 
         public string MimeType { get; }
-        public string Url { get; }
         public bool ForceDownload { get; set; }
     }
 
     public class DownloadItem
     {
-        public string Url { get; internal set; }
         public string MimeType { get; internal set; }
         public int PercentageComplete { get; internal set; }
         public string FullPath { get; internal set; }
@@ -627,7 +621,7 @@ namespace EO.WebBrowser
                 try
                 {
                     string requestId = datos.GetProperty("requestId").GetString();
-                    if (vista != null && await vista.ForzarDescarga(tipo, datos.GetProperty("request").GetProperty("url").GetString()))
+                    if (vista != null && await vista.ForzarDescarga(tipo))
                         // A forced one is saved as an attachment is.
                         await sesion.SendAsync("Fetch.continueResponse", new
                         {
@@ -656,7 +650,7 @@ namespace EO.WebBrowser
                 WebView vista = Vista(v => v.marco == frame);
                 if (vista != null)
                 {
-                    var item = new DownloadItem { Url = datos.GetProperty("url").GetString() };
+                    var item = new DownloadItem();
                     lock (cerrojo)
                     {
                         mimeTypes.TryGetValue(frame, out string tipo);
@@ -679,12 +673,12 @@ namespace EO.WebBrowser
         /// ShouldForceDownload on the UI thread, after the NewWindow of a popup, before the response
         /// goes on.
         /// </summary>
-        private Task<bool> ForzarDescarga(string mimeType, string url)
+        private Task<bool> ForzarDescarga(string mimeType)
         {
             var respuesta = new TaskCompletionSource<bool>();
             Post(() =>
             {
-                var args = new ShouldForceDownloadEventArgs(mimeType, url);
+                var args = new ShouldForceDownloadEventArgs(mimeType);
                 try
                 {
                     ShouldForceDownload?.Invoke(this, args);
