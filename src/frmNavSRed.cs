@@ -44,8 +44,8 @@ namespace sRedCdo {
         private bool usaJacada = true;
         private string[] secciones;
         /// <summary>
-        /// Set by Esc or by closing the form. EsperaCarga and the tmrAltas wait loop poll it to
-        /// leave their loops.
+        /// Set by Esc or by closing the form, and cleared for each new request. EsperaCarga and the
+        /// tmrAltas wait loop poll it to leave their loops.
         /// </summary>
         private bool cancel = false;
         /// <summary>
@@ -262,7 +262,7 @@ namespace sRedCdo {
                 if (e.Item.MimeType == "application/vnd.fdf") {
                     Utils.muestraMensaje("Descargando FDF", "Splash");
                     e.ShowDialog = false;
-                    e.FilePath = Program.rutaPdf.Replace(".pdf", ".fdf");
+                    e.FilePath = Utils.Replace(Program.rutaPdf, ".pdf", ".fdf", StringComparison.OrdinalIgnoreCase);
                 }
             }
         }
@@ -453,7 +453,7 @@ namespace sRedCdo {
                 throw e;
             }
             finally {
-                Utils.BorrarArchivos(Program.ruta + @"\" + maquina + "* _sRed.dll");
+                Utils.BorrarArchivos(Program.ruta + @"\" + maquina + "*_sRed.dll");
                 // Narrow screens and Prosa pages are maximized. Otherwise the window is fixed at
                 // 1280x768.
                 if (Screen.PrimaryScreen.Bounds.Width < 1280 || usaProsa || usaProsaNuevo) {
@@ -491,9 +491,9 @@ namespace sRedCdo {
             String[][] nuevasLineas = IniVars.ReadSection(datosIni, seccion);
             String elemHtml = eoWebSRed.GetHtml();
 
-            // A Prosa page containing "dialogoMensajes" switches permanently to the new Prosa
-            // mode. That mode records no response and stops the timer. Because usaProsa is now
-            // false, the form lookup below falls back to the first form.
+            // A Prosa page containing "dialogoMensajes" switches to the new Prosa mode until the
+            // next request. That mode records no response and stops the timer. Because usaProsa is
+            // now false, the form lookup below falls back to the first form.
             if (usaProsa && !usaProsaNuevo) {
                 if (elemHtml.Contains("dialogoMensajes")) {
                     usaProsaNuevo = true;
@@ -617,7 +617,7 @@ namespace sRedCdo {
                     }
                 }
             }
-            if (!haClickado && proximaSeccion == numSecciones + 1) {
+            if (!haClickado && proximaSeccion == numSecciones - 1) {
                 completado = true;
             }
         }
@@ -774,7 +774,7 @@ namespace sRedCdo {
                     if (texto != "AltaOk") {
                         tra.NewChild("errores", texto);
                     }
-                    xml.SaveXml(Program.rutaPdf.Replace(".pdf", ".xml"));
+                    xml.SaveXml(Utils.Replace(Program.rutaPdf, ".pdf", ".xml", StringComparison.OrdinalIgnoreCase));
                 }
             }
             else {
@@ -783,8 +783,7 @@ namespace sRedCdo {
             Utils.LogMsg(texto, maquina + "_errorss");
         }
         /// <summary>
-        /// html is read once. The Contains checks use that snapshot; only the eo property lookups
-        /// see the live page.
+        /// html is read again after each pass, so the Contains checks see what the page has become.
         /// </summary>
         private void EsperaCarga(string texto, string html = null) {
             bool esperada = false;
@@ -829,6 +828,7 @@ namespace sRedCdo {
                 if (cancel) {
                     throw new UserException("Parado");
                 }
+                html = eoWebSRed.GetHtml();
             } while (!esperada);
         }
 
@@ -937,6 +937,8 @@ namespace sRedCdo {
                 string[] datos = Scic.GetCIC(nomUsuCic).Split('|');
                 Scic.EliminarCIC(nomUsuCic);
                 Program.rutaPdf = (datos[2] != "") ? datos[2] : null;
+                comprobando = usaProsa = usaProsaNuevo = grabaRespuesta = grabaPdfs = cancel = false;
+                lastError = "";
                 CargaDatos(datos[0], datos[1]);
                 pdfs = 0;
                 completado = false;

@@ -63,6 +63,19 @@ namespace sRedCdo.Tests {
             }
         }
 
+        /// <summary>
+        /// The awaited field comes half a second after the page; a last section with no click ends
+        /// the run.
+        /// </summary>
+        [Fact]
+        public void EsperaElCampoQueLlegaTardeYSinClicTermina() {
+            using (var sitio = new Sitio(ruta => "<html><body><form id='f'></form><script>setTimeout(function() {"
+                + " document.forms[0].innerHTML = '<input name=V' + 'ER>'; }, 500)</script>"))
+            using (sistema.Arranca("[CONF]\nopcion=VER\n[DATOS1]\nelm_=VER\ntxt_VER=x\n", sitio.Url + "pagina")) {
+                Programa.Espera(() => Programa.Fichero(Programa.Maquina + "_errorss.log").Contains(" OK"), "el final");
+            }
+        }
+
         [Theory]
         [InlineData("[DATOS1]\nelm_=x\n", "Terminate 4")]
         [InlineData("CONF\nopcion=ATR01\n", "Terminate 3")]

@@ -17,15 +17,16 @@ namespace sRedCdo.Tests {
         }
 
         /// <summary>
-        /// With a pdf path each report is saved under its name and opened (xdg-open, which the tests
-        /// only record), the FDF too as its filled PDF, and the program goes on.
+        /// With a pdf path (here its extension in capitals) each report is saved under its name and
+        /// opened (xdg-open, which the tests only record), the FDF too as its filled PDF, and the
+        /// program goes on.
         /// </summary>
         [Fact]
         public void ConRutaPdfCadaInformeSeGuardaYSeAbre() {
             string nif = Sistema.NuevoNif(), x = Path.Combine(Path.GetTempPath(), nif), abiertos = Path.Combine(sistema.Casa, "abiertos");
             File.Delete(abiertos);
-            using (Programa p = sistema.Arranca(Sistema.Alta("Alta", nif, DateTime.Today), Sistema.Atr01, x + ".pdf")) {
-                string[] informes = { x + ".pdf", x + "_IDC.pdf", x + "_2.pdf", x + "_fdf.pdf" };
+            using (Programa p = sistema.Arranca(Sistema.Alta("Alta", nif, DateTime.Today), Sistema.Atr01, x + ".PDF")) {
+                string[] informes = { x + ".PDF", x + "_IDC.pdf", x + "_2.pdf", x + "_fdf.pdf" };
                 Programa.Espera(() => File.Exists(abiertos) && File.ReadAllLines(abiertos).Length == 4, "los cuatro informes abiertos");
                 Assert.Equal(informes, File.ReadAllLines(abiertos));
                 Assert.Contains("(Resolucion - Alta)", File.ReadAllText(informes[0]));

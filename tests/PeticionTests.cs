@@ -26,5 +26,21 @@ namespace sRedCdo.Tests {
                 Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK" && sistema.Portal.Log.Contains("nif=" + segundo), "la segunda alta en la misma ventana");
             }
         }
+
+        /// <summary>
+        /// A check stopped with Esc leaves the window running; the next request is a plain alta.
+        /// </summary>
+        [Fact]
+        public void TrasPararUnaComprobacionConEscLaSiguientePeticionDaElAlta() {
+            string nif = Sistema.NuevoNif();
+            using (sistema.Arranca("[CONF]\nopcion=VER\n[DATOS1]\nelm_=NADA\n", "_" + Sistema.Atr01)) {
+                Programa.Teclea("Conexion Sistema Red", "Escape");
+                Programa.Espera(() => Programa.Cierra("Aviso"), "el aviso");
+                using (var q = new Programa(sistema.Casa, sistema.Portal.Reglas, Programa.Datos(Sistema.Alta("Alta", nif, DateTime.Today)), Sistema.Atr01)) {
+                    Assert.True(q.Termina(20), q.Salida);
+                }
+                Programa.Espera(() => Programa.Fichero(Programa.Cic) == "OK" && sistema.Portal.Log.Contains("nif=" + nif), "el alta");
+            }
+        }
     }
 }

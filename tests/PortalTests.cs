@@ -43,7 +43,7 @@ namespace sRedCdo.Tests {
 
         [Fact]
         public void AltaRechazadaGuardaElErrorDelPortalYAvisa() {
-            string pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+            string pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".PDF");
             using (sistema.Arranca(Sistema.Alta("Alta", "12345678A", DateTime.Today), Sistema.Atr01, pdf, "modulo")) {
                 Programa.Espera(() => Programa.Fichero(Programa.Cic) == "ERROR", "el CIC");
                 Programa.Espera(() => Programa.Cierra("Aviso"), "el aviso");
