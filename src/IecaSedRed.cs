@@ -29,7 +29,16 @@ namespace sRedCdo
 
             Regex Reg = new Regex(Pattern, Options);
 
-            string Data = SR.ReadToEnd();
+            string Data;
+
+            try
+            {
+                Data = SR.ReadToEnd();
+            }
+            finally
+            {
+                SR.Close();
+            }
 
             foreach (Match M in Reg.Matches(Data))
             {
@@ -47,8 +56,6 @@ namespace sRedCdo
                     }
                 }
             }
-
-            SR.Close();
 
             return Datos;
         }
@@ -72,8 +79,10 @@ namespace sRedCdo
             {
                 if (_PDF == null)
                 {
-                    WebClient client = new WebClient();
-                    _PDF = client.DownloadData(this.Url);
+                    using (WebClient client = new WebClient())
+                    {
+                        _PDF = client.DownloadData(this.Url);
+                    }
                 }
                 return _PDF;
             }
