@@ -376,8 +376,8 @@ namespace sRedCdo {
         protected override void WndProc(ref Message m) {
             // Another process asks this running instance to handle a new request. The request data
             // travels in a CIC, not in the message.
-            if (m.Msg == 0x0111 &&  //WM_COMMAND 
-                (int)m.WParam == 0x000C0001) {  //SRed_Process
+            if (m.Msg == NativeMethods.WM_COMMAND &&
+                (int)m.WParam == NativeMethods.SR_PROCESS) {
                 ProcesarPeticion();
             }
             base.WndProc(ref m);
