@@ -13,11 +13,11 @@ using Chilkat;
 
 namespace sRedCdo {
     public partial class frmNavSRed : Form {
+        private Form m_NewWindowForm;
         /// <summary>
         /// Index into secciones of the next section to fill. Section 0 is always CONF, so a normal
         /// run starts at 1; menu-only mode starts at 0.
         /// </summary>
-        private Form m_NewWindowForm;
         private int proximaSeccion;
         /// <summary>
         /// Count of PDFs saved for the current request, used to give each later PDF its own file
