@@ -297,8 +297,6 @@ namespace sRedCdo
         // El index aquí no es el número de posición, sino si se aplica chequear ó no unchecked/true/false en este caso
         public string FormCheckBoxSelect(string form, string nameOrId, string value, int index = 1, string mode = "byValue")
         {
-            string jsTemplate = "";
-
             string marc = ";";
 
             // Any index other than 0 or 1 leaves marc as a bare ";". Then only the click below
@@ -313,7 +311,7 @@ namespace sRedCdo
             // only "0". byValue keeps the last match. The click runs page handlers and the
             // assignment then fixes the final state: with index 1, an already checked box is
             // unchecked by the click and checked again.
-            jsTemplate = @"
+            string jsTemplate = @"
                 function checkBoxSelect(nombre, chkString, modo)
 			    {
 				    var eles = null;
@@ -392,9 +390,7 @@ namespace sRedCdo
         /// </summary>
         public object FormInputClickByTypeValue(string form, string type, string value)
         {
-            string jsTemplate = "";
-
-            jsTemplate = @"
+            string jsTemplate = @"
                 function inputClick(tipo, valor)
 			    {
 				    var eles = " + form + @".getElementsByTagName('input');
@@ -412,8 +408,6 @@ namespace sRedCdo
 							found = true;
 						}
 				    } else {
-					    var inputs = [];
-
 					    for (var i = 0; i<eles.length; ++i) {
                             el = eles[i];
 						    if (el.type === tipo && el.value === valor) {

@@ -833,7 +833,6 @@ namespace sRedCdo {
         }
 
         private void eoWebSRed_Command(object sender, CommandEventArgs e) {
-            var eoControl = (WebView)sender;
             if (e.CommandId == 132) { //132=DevTools
                 Utils.muestraMensaje((string)eoWebSRed.EvalScript("document.documentElement.outerHTML"), "Console");
             }
