@@ -679,15 +679,15 @@ namespace sRedCdo {
                             throw new UserException(error);
                         }
                     }
-                    string e = eoWebSRed.StatusMessage;
+                    string estado = eoWebSRed.StatusMessage;
                     // A "*" as the sixth character of the status message is treated as a portal
                     // message. This needs at least six characters.
-                    string tipoMsg = string.IsNullOrEmpty(e) ? "" : e.Substring(5, 1);
+                    string tipoMsg = string.IsNullOrEmpty(estado) ? "" : estado.Substring(5, 1);
                     if (tipoMsg == "*") {
-                        Utils.muestraMensaje("Esperando que cargue la pagina nos llega el mensaje " + e + Environment.NewLine, "Console");
+                        Utils.muestraMensaje("Esperando que cargue la pagina nos llega el mensaje " + estado + Environment.NewLine, "Console");
                         Terminate(6);
                         if (!grabaMovil) {
-                            throw new UserException(e);
+                            throw new UserException(estado);
                         }
                         return;
                     }
